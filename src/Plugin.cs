@@ -191,7 +191,7 @@ namespace QuestHeim
         /// </summary>
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             CustomQuests.Stop();
             Commands.Unregister();
             Kills.Unregister();

@@ -934,7 +934,7 @@ namespace LandeNo.Shared
 
         private static void UnpatchSave()
         {
-            try { _saveHarmony?.UnpatchSelf(); } catch (Exception) { }
+            try { _saveHarmony?.UnpatchAll(_saveHarmony.Id); } catch (Exception) { }
             _saveHarmony = null;
         }
         private static Harmony _saveHarmony;

@@ -165,7 +165,8 @@ namespace QuestHeim
             Board.Load();
             // Patches are applied after Board.Load and before the prefabs are registered with the
             // scene and object database.
-            _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, Guid);
+            _harmony = new Harmony(Guid);
+            _harmony.PatchAll(typeof(Plugin).Assembly);
             Board.Register(ZNetScene.instance);
             NoticeItem.Register(ZNetScene.instance, ObjectDB.instance);
             // ZNetScene.instance can be null at this point. The notice item's stored prefab name

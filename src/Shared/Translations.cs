@@ -19,7 +19,7 @@ namespace QuestHeim.Shared
         public static void Load(BaseUnityPlugin plugin)
         {
             _english = Read(plugin.GetType().Assembly, Fallback) ?? new Dictionary<string, string>();
-            var language = Localization.instance?.GetSelectedLanguage();
+            var language = Localization.instance?.SelectedLanguage();
             _selected = (language != null && language != Fallback ? Read(plugin.GetType().Assembly, language) : null) ?? _english;
             // The $questheim_... words of pieces and items are localized by the game, so it is given
             // them, in the selected language where it has them.

@@ -30,7 +30,7 @@ namespace BepInEx.Logging
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             lock (WriteLock)
             {
-                Console.WriteLine(line);
+                System.Console.WriteLine(line);
                 string root = Paths.BepInExRootPath;
                 if (!Directory.Exists(root)) return;   // no game folder made yet: the console only
                 try { File.AppendAllText(Path.Combine(root, "LogOutput.log"), line + Environment.NewLine); }

@@ -68,7 +68,7 @@ namespace UnityEngine
             Time.timeScale = 1f;
         }
 
-        static bool Runs(MonoBehaviour b) => Object.Alive(b) && b.m_enabled && b.m_awoken && b.m_go.activeInHierarchy;
+        static bool Runs(MonoBehaviour b) => Object.Alive(b) && b.m_behaviourEnabled && b.m_awoken && b.m_go.activeInHierarchy;
 
         internal static void Track(Object o)
         {
@@ -89,7 +89,7 @@ namespace UnityEngine
         // The lifecycle methods a class declares (private ones too), searched up to the engine's own classes.
         internal static MethodInfo Find(Type type, string name)
         {
-            for (var t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (var t = type; t != null && t.Namespace != "UnityEngine"; t = t.BaseType)
             {
                 var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m != null) return m;
@@ -140,7 +140,7 @@ namespace UnityEngine
             {
                 if (!Object.Alive(b) || !b.m_go.activeInHierarchy) continue;
                 if (!b.m_awoken) { b.m_awoken = true; Call(b, Awake); }
-                if (b.m_enabled && !b.m_live && Object.Alive(b) && b.m_go.activeInHierarchy) { b.m_live = true; Call(b, OnEnable); }
+                if (b.m_behaviourEnabled && !b.m_live && Object.Alive(b) && b.m_go.activeInHierarchy) { b.m_live = true; Call(b, OnEnable); }
             }
         }
 
@@ -163,8 +163,8 @@ namespace UnityEngine
 
         internal static void SetEnabled(Behaviour c, bool value)
         {
-            if (c.m_enabled == value) return;
-            c.m_enabled = value;
+            if (c.m_behaviourEnabled == value) return;
+            c.m_behaviourEnabled = value;
             if (!(c is MonoBehaviour b) || !b.m_go.activeInHierarchy || !b.m_awoken) return;
             if (value) Wake(new[] { b });
             else Sleep(b, false);
@@ -253,7 +253,7 @@ namespace UnityEngine
             foreach (var (from, to) in pairs)
             {
                 CopyFields(from, to, typeof(Component), map);
-                if (from is Behaviour fb) ((Behaviour)to).m_enabled = fb.m_enabled;
+                if (from is Behaviour fb) ((Behaviour)to).m_behaviourEnabled = fb.m_behaviourEnabled;
             }
 
             var root = (GameObject)map[src];

@@ -86,9 +86,9 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
-        public bool enabled { get => m_enabled; set => Frames.SetEnabled(this, value); }
-        public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.activeInHierarchy;
+        internal bool m_behaviourEnabled = true;
+        public bool enabled { get => m_behaviourEnabled; set => Frames.SetEnabled(this, value); }
+        public bool isActiveAndEnabled => m_behaviourEnabled && m_go != null && m_go.activeInHierarchy;
     }
 
     public class YieldInstruction { }

@@ -73,6 +73,7 @@ namespace QuestHeim
 
             _prefab = UnityEngine.Object.Instantiate(boardAsset, holder.transform);
             _prefab.name = PrefabName;
+            _prepared = false;
             _prefab.GetComponent<Piece>().m_name = "$questheim_board";
             _prefab.GetComponent<Piece>().m_description = "$questheim_board_desc";
             _prefab.AddComponent<BoardFace>();

@@ -63,8 +63,8 @@ namespace UnityEngine
             s_all.Clear();
             RenderTexture.active = null;
             AssetBundle.ForgetAll();
-            Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
+            // The clocks go on, as a process's do: timers kept in statics still see time move forward.
+            Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.timeScale = 1f;
         }
 

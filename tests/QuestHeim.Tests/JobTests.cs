@@ -83,10 +83,10 @@ namespace QuestHeim.Tests
             // Under PerPlayer progression the card is this character's own draw, on the Gather paper.
             var paper = Board.transform.Find("notice_" + Slot() + "/paper").GetComponent<MeshRenderer>();
             Assert.Equal("questheim_paper_Gather", paper.sharedMaterial.name);
-            Post(1, "kill");
+            Post(1, "gather");
             var text = Do("look " + Slot());
-            Assert.Contains("Bounty", text);
-            Assert.Contains("Kill ", text);
+            Assert.Contains("Gathering", text);
+            Assert.Contains("Bring ", text);
             Assert.Contains("Reward: ", text);
             paper = Board.transform.Find("notice_" + Slot() + "/paper").GetComponent<MeshRenderer>();
             var sketch = paper.sharedMaterial;

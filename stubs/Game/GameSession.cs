@@ -30,7 +30,7 @@ public sealed class GameSession
     private TextWriter _saved;
 
     // The game folder dir (BepInEx/ goes under it), the world file (default: world.txt beside the program), the
-    // player's name; mod false leaves the plugin out. host/join are the network options (not served yet: noted).
+    // player's name; mod false leaves the plugin out. host/join are the network options.
     // Gives what was printed on the way.
     public string Start(string dir, string world = null, string name = "Player", bool mod = true, int host = 0, int join = 0)
     {
@@ -62,9 +62,10 @@ public sealed class GameSession
             File.Copy(from, Path.Combine(to, "QuestHeim.dll"), true);
             Chainloader.LoadPlugins();
         }
-        if (host != 0 || join != 0)
-            System.Console.WriteLine("--" + (host != 0 ? "host " + host : "join " + join) + ": the network is not available yet, playing alone");
-        World.Boot(world, string.IsNullOrWhiteSpace(name) ? "Player" : name, Dir, true);
+        string player = string.IsNullOrWhiteSpace(name) ? "Player" : name;
+        World.Boot(world, player, Dir, join == 0);
+        if (host != 0) World.Host(host);
+        if (join != 0) World.Join(join, player);
         Running = true;
         Quit = false;
         Frames.Step(0.05f);

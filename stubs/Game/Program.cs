@@ -50,7 +50,7 @@ public static class Program
         }
         catch (Exception e)
         {
-            bool bad = e is System.IO.FileNotFoundException || e is System.IO.InvalidDataException;
+            bool bad = e is System.IO.IOException || e is System.IO.InvalidDataException;
             System.Console.Error.WriteLine("The game didn't start: " + (bad ? e.Message : e.ToString()));
             return 1;
         }

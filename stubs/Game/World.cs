@@ -1,7 +1,8 @@
 // Stand-in for the game's world start: reads the world file (world.txt; its format is at its top) into prefabs under an
 // inactive holder, makes the game's singletons (ZNet with ZDOMan and ZRoutedRpc, ZoneSystem, EnvMan, InventoryGui,
 // Console; Localization gets the file's words), fills ZNetScene and ObjectDB and runs their Awake (after the plugins
-// loaded, as the game does) and spawns the local player at the origin. Teardown takes it all down again.
+// loaded, as the game does) and spawns the local player at the origin. Host and Join start the network (NetTcp.cs).
+// Teardown takes it all down again.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -146,6 +147,23 @@ public static class World
         var zone = scene.GetPrefab("_ZoneCtrl");
         if (zone != null) Object.Instantiate(zone, Vector3.zero, Quaternion.identity);
         return SpawnPlayer(playerName, Vector3.zero);
+    }
+
+    // Makes the booted world (server true) a host: it listens on 127.0.0.1:port for machines that join, which see
+    // its player's name. Throws an IOException when the port is taken.
+    public static void Host(int port)
+    {
+        if (ZNet.instance == null) throw new InvalidOperationException("Boot the world first.");
+        ZNet.instance.Host(port, Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
+    }
+
+    // Joins the host on 127.0.0.1:port from a world booted with server false, as name (the host checks its
+    // adminlist.txt against it; the local player's name by default). Tries for up to 10 s, then throws an IOException.
+    // The host becomes a peer (m_onNewPeer) in the next frame; frames must keep running for the network to be served.
+    public static void Join(int port, string name = null)
+    {
+        if (ZNet.instance == null) throw new InvalidOperationException("Boot the world first.");
+        ZNet.instance.Join(port, name ?? (Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : ""));
     }
 
     // A player of this machine at the spot, with a Hammer in its bag; its id comes from its name.

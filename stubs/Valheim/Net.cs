@@ -1,7 +1,8 @@
 // Stand-in for the game's networking and object registry: ZPackage (real binary serialisation, gzip), ZRpc over a
-// small socket interface (ISocket, with an in-process loopback pair), ZRoutedRpc (routed calls with typed arguments,
-// kept by the stable hash of their name), ZNet (time, world, peers, admin list), ZDO/ZDOMan (networked values),
-// ZNetView and ZNetScene (prefab registry and live instances), plus the string hash and prefab-name helpers.
+// small socket interface (ISocket, with an in-process loopback pair; the TCP socket and ZNet's hosting and joining
+// are in NetTcp.cs), ZRoutedRpc (routed calls with typed arguments, kept by the stable hash of their name), ZNet
+// (time, world, peers, admin list), ZDO/ZDOMan (networked values), ZNetView and ZNetScene (prefab registry and live
+// instances), plus the string hash and prefab-name helpers.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -388,6 +389,8 @@ public class ZNetPeer
     public string m_playerName = "";
     public Vector3 m_refPos;
     public ZDOID m_characterID = ZDOID.None;
+    // Set once the peer's hello came over the network: the revisions of the players' ZDOs it has been sent.
+    internal Dictionary<ZDOID, uint> m_zdoRevisions;
 
     public ZNetPeer(ISocket socket, bool server)
     {
@@ -529,7 +532,7 @@ public class ZRoutedRpc
 }
 
 // The session: time, world, server or joined, its peers and the admin list (adminlist.txt in the game folder).
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
 
@@ -558,6 +561,7 @@ public class ZNet : MonoBehaviour
     private void OnDestroy()
     {
         foreach (var peer in m_peers) peer.m_rpc.Dispose();
+        StopNetwork();
         if (instance != this) return;
         instance = null;
         ZRoutedRpc.instance = null;
@@ -569,8 +573,10 @@ public class ZNet : MonoBehaviour
         float now = Time.time;
         m_netTime += Math.Max(0f, now - m_lastTime);
         m_lastTime = now;
+        UpdateNetwork();
         foreach (var peer in m_peers.ToList())
             if (!peer.m_rpc.Update()) Disconnect(peer);
+        SendPlayers();
     }
 
     public bool IsServer() => m_isServer;
@@ -600,6 +606,7 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Remove(peer)) return;
         ZRoutedRpc.instance?.RemovePeer(peer);
         peer.m_rpc.Dispose();
+        Dropped(peer);
     }
 
     // Read from the file at each check, so an edit applies at once. One id a line; # starts a comment.

@@ -72,6 +72,12 @@ namespace QuestHeim.Tests
             var later = Notices().Where(n => n != "").ToList();
             Assert.Equal(5, later.Count);
             Assert.Empty(later.Intersect(first));
+            // A card whose target the world no longer has comes down.
+            var slots = Notices();
+            slots[Array.FindIndex(slots, n => n != "")] = new Contract { Kind = Kind.Kill, Target = "Gone", Count = 1, Reward = "Coins:1", Id = "x" }.Write();
+            Board.GetComponent<ZNetView>().GetZDO().Set("QuestHeim.notices", string.Join(";", slots));
+            Game.Wait(3);
+            Assert.Equal(4, Notices().Count(n => n != ""));
         }
 
         [Fact]

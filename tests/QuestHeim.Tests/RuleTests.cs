@@ -84,7 +84,7 @@ namespace QuestHeim.Tests
         }
 
         [Fact]
-        public void Contracts_TakeTheNewestLandByItsShare_AndAmountsNearTheUsual()
+        public void Contracts_TakeTheNewestLandByItsShare_PayByRewardPercent_AndAmountsNearTheUsual()
         {
             Do("setkey defeated_eikthyr");
             Do("setkey defeated_gdking");
@@ -93,6 +93,12 @@ namespace QuestHeim.Tests
             var rnd = new Random(7);
             var made = Enumerable.Range(0, 40).Select(_ => Contracts.Make(rnd)).ToList();
             Assert.All(made, c => Assert.Equal(2, c.Tier));
+            Plugin.RewardPercent.Value = 100;
+            var paid = Contracts.Make(new Random(3), 0).RewardItems().First();
+            Plugin.RewardPercent.Value = 300;
+            var tripled = Contracts.Make(new Random(3), 0).RewardItems().First();
+            Assert.Equal("Coins", paid.Key);
+            Assert.InRange(tripled.Value, paid.Value * 3 - 1, paid.Value * 3 + 1);
             foreach (var c in Enumerable.Range(0, 40).Select(_ => Contracts.Make(rnd, 0)).Where(c => c.Kind == Kind.Kill))
             {
                 var usual = ContractData.AllEntries().First(e => e.Kind == Kind.Kill && e.Prefab == c.Target).Count;

@@ -136,7 +136,7 @@ public sealed class GameSession
     private const string Help =
         "commands: devcommands | nocost | spawn ITEM [N] | setkey KEY | playerkey KEY | goto X Z | build PIECE [X Z] | remove"
         + " | look SLOT|board | use SLOT | altuse | inv | tooltip I | icon I FILE | open | put I [N] | get I [N] | chest | close"
-        + " | pickup | kill CREATURE [by tame|minion [PREFAB]] | wait SECONDS | sleep | set SECTION/KEY VALUE | reload"
+        + " | kill CREATURE [by tame|minion [PREFAB]] | wait SECONDS | sleep | set SECTION/KEY VALUE | reload"
         + " | players | quit | a console command (questheim ...)";
 
     private void Run(string line)
@@ -195,7 +195,6 @@ public sealed class GameSession
                 else List(Localization.instance.Localize(box.m_name), box.GetInventory());
                 return;
             case "close": Close(); return;
-            case "pickup": Say("Picked up " + Player.PickupNearby(3f) + " stack(s)."); return;
             case "kill" when w.Length > 1: Kill(w); return;
             case "wait" when w.Length > 1:
                 Wait(Float(w[1]));
@@ -483,7 +482,7 @@ public sealed class GameSession
         var dropped = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
             .Where(d => !before.Contains(d) && Vector3.Distance(d.transform.position, around) < 3f).Select(d => Named(d.m_itemData)).ToList();
         Say((victim.IsDead() ? "Killed " : "Hit ") + w[1] + " at " + Where(around) + " by " + Utils.GetPrefabName(attacker.gameObject)
-            + (dropped.Count > 0 ? ": it dropped " + string.Join(", ", dropped) + " (pickup takes them)" : "") + ".");
+            + (dropped.Count > 0 ? ": it dropped " + string.Join(", ", dropped) : "") + ".");
         if (attacker != Player) ZNetScene.instance.Destroy(attacker.gameObject);
     }
 

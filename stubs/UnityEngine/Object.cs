@@ -22,7 +22,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public int GetInstanceID() => m_id;
 
         internal static bool Alive(Object o) => !(o is null) && !o.m_destroyed;
         // Unity's null check: a destroyed object compares equal to null and to any other destroyed object.
@@ -66,7 +65,6 @@ namespace UnityEngine
             var found = Frames.LiveObjects().OfType<T>().Where(o => (o as GameObject ?? (o as Component)?.gameObject)?.activeInHierarchy ?? true);
             return sortMode == FindObjectsSortMode.InstanceID ? found.OrderBy(o => o.m_id).ToArray() : found.ToArray();
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
     }
 
     public class ScriptableObject : Object

@@ -166,11 +166,8 @@ namespace UnityEngine
         public float GetFloat(string name) => Get<float>(name);
         public void SetFloat(string name, float value) => m_props[name] = value;
         public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public Color GetColor(string name) => Get<Color>(name);
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public Vector4 GetVector(string name) => GetColor(name);
-        public void SetVector(string name, Vector4 value) => SetColor(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetTexture(string name, Texture value) => m_props[name] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);

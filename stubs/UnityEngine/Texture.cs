@@ -74,10 +74,6 @@ namespace UnityEngine
         // Outside the texture, GetPixel wraps or clamps by wrapMode.
         public Color GetPixel(int x, int y) => wrapMode == TextureWrapMode.Repeat
             ? Cpu[((y % m_h) + m_h) % m_h * m_w + ((x % m_w) + m_w) % m_w] : Cpu[Mathf.Clamp(y, 0, m_h - 1) * m_w + Mathf.Clamp(x, 0, m_w - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < m_w && y < m_h) Cpu[y * m_w + x] = Keep(color);
-        }
         public Color[] GetPixels() => (Color[])Cpu.Clone();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -98,7 +94,6 @@ namespace UnityEngine
                     if (x + i >= 0 && x + i < m_w && y + j >= 0 && y + j < m_h) dst[(y + j) * m_w + x + i] = Keep(colors[j * blockWidth + i]);
         }
         public Color32[] GetPixels32() => Array.ConvertAll(Cpu, c => (Color32)c);
-        public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
 
         // Uploads the CPU pixels; makeNoLongerReadable drops the CPU copy, as Unity does.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)

@@ -34,7 +34,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_pos = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -49,13 +48,10 @@ namespace UnityEngine
             return new Vector3(Div(q.x, m_scale.x), Div(q.y, m_scale.y), Div(q.z, m_scale.z));
         }
         static float Div(float a, float b) => b != 0f ? a / b : 0f;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root => m_parent != null ? m_parent.root : this;
         public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (ReferenceEquals(t, p)) return true; return false; }
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 

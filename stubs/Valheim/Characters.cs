@@ -87,7 +87,6 @@ public class Character : MonoBehaviour, Hoverable
         MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy
     }
 
-    private static List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
@@ -101,7 +100,6 @@ public class Character : MonoBehaviour, Hoverable
 
     private void Awake()
     {
-        s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         m_lastHit = null;
@@ -111,7 +109,6 @@ public class Character : MonoBehaviour, Hoverable
 
     private void OnDestroy()
     {
-        s_characters.Remove(this);
         OnDestroyed();
     }
 
@@ -140,12 +137,6 @@ public class Character : MonoBehaviour, Hoverable
     {
     }
 
-    public static List<Character> GetAllCharacters()
-    {
-        s_characters.RemoveAll(c => c == null);
-        return s_characters;
-    }
-
     public virtual bool IsPlayer() => false;
     public BaseAI GetBaseAI() => m_baseAI;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
@@ -153,7 +144,6 @@ public class Character : MonoBehaviour, Hoverable
     public float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
-    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
 
     public void SetHealth(float health)
     {
@@ -305,13 +295,10 @@ public class Player : Humanoid
 
     // Keys this character has (boss keys and such) and keys with a text value, both kept with the character.
     public void AddUniqueKey(string key) => m_uniques.Add(key);
-    public bool RemoveUniqueKey(string key) => m_uniques.Remove(key);
     public bool HaveUniqueKey(string key) => m_uniques.Contains(key) || m_uniqueKeyValues.ContainsKey(key);
     public List<string> GetUniqueKeys() => m_uniques.Concat(m_uniqueKeyValues.Keys).Distinct().ToList();
     public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value ?? "";
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
-    public string GetUniqueKeyValue(string key) => m_uniqueKeyValues.TryGetValue(key, out var value) ? value : null;
-    public bool RemoveUniqueKeyValue(string key) => m_uniqueKeyValues.Remove(key);
 
     // --- building ---
 
@@ -335,12 +322,6 @@ public class Player : Humanoid
             var piece = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (piece != null && piece.m_enabled) m_availablePieces.Add(piece);
         }
-    }
-
-    public List<Piece> GetAvailablePieces()
-    {
-        UpdateAvailablePiecesList();
-        return m_availablePieces;
     }
 
     // Builds the piece (by prefab name) at position, as choosing it in the hammer, aiming there and placing it does.
@@ -407,8 +388,6 @@ public class Player : Humanoid
         }
         if (!HaveRequirements(piece)) return false;
         var go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
-        var placed = go.GetComponent<Piece>();
-        if (placed != null) placed.SetCreator(GetPlayerID());
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources);
         m_lastPlaced = go;
         return true;
@@ -478,49 +457,11 @@ public class Player : Humanoid
         return target != null && target.Interact(this, hold, alt);
     }
 
-    // What the game shows when looking at the object (or the nearest of its parents with a hover text).
-    public string HoverTextOf(GameObject go)
-    {
-        var target = FindOn<Hoverable>(go);
-        return target != null ? Localization.instance.Localize(target.GetHoverText()) : "";
-    }
-
-    // The nearest active object within range with a script of this kind on it (Interactable, Hoverable, Piece...).
-    public GameObject FindNearest<T>(float range) where T : class
-    {
-        GameObject best = null;
-        float bestDistance = range;
-        foreach (var c in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-        {
-            if (!(c is T) || c.gameObject == gameObject || !c.gameObject.activeInHierarchy) continue;
-            float d = Vector3.Distance(c.transform.position, transform.position);
-            if (d > bestDistance) continue;
-            bestDistance = d;
-            best = c.gameObject;
-        }
-        return best;
-    }
-
-    public bool InteractNearest(bool alt, float range = 3f)
-    {
-        var go = FindNearest<Interactable>(range);
-        return go != null && Interact(go, false, alt);
-    }
-
     public bool OpenContainer(Container container) => container != null && container.Interact(this, false, false);
 
     public void CloseContainer()
     {
         if (InventoryGui.instance != null) InventoryGui.instance.Hide();
-    }
-
-    // Every dropped item within range that fits goes into the bag; gives how many were picked up.
-    public int PickupNearby(float range = 3f)
-    {
-        int n = 0;
-        foreach (var drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-            if (Vector3.Distance(drop.transform.position, transform.position) <= range && drop.Pickup(this)) n++;
-        return n;
     }
 
     // --- creatures ---
@@ -569,7 +510,6 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
-    public Character GetCharacter() => m_character;
 }
 
 public class MonsterAI : BaseAI

@@ -87,8 +87,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return copy;
         }
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Sprite GetIcon()
         {
@@ -209,15 +207,11 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
-    public ItemDrop.ItemData GetItem(string name) => m_inventory.FirstOrDefault(i => i.m_shared.m_name == name);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     public int CountItems(string name, int quality = -1)
@@ -426,7 +420,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     public Container GetCurrentContainer() => m_currentContainer;
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     public void Show(Container container)
     {
@@ -507,6 +500,4 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => name == null ? null : GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var item) && item != null ? item : null;
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-        => m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }

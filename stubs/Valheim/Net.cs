@@ -39,11 +39,6 @@ public static class Utils
         return (cut >= 0 ? name.Substring(0, cut) : name).Trim();
     }
 
-    public static float DistanceXZ(Vector3 a, Vector3 b)
-    {
-        float dx = a.x - b.x, dz = a.z - b.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
-    }
 }
 
 public static class ZLog
@@ -167,7 +162,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size()
@@ -399,7 +393,6 @@ public class ZNetPeer
         m_server = server;
     }
 
-    public bool IsReady() => m_uid != 0;
 }
 
 // Calls routed by peer id: to one peer, to everybody (0), or to a networked object (a ZDO) on its owner.
@@ -580,13 +573,10 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetUID() => m_uid;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
-    public string GetGameFolder() => m_gameDir;
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public void SetNetTime(double seconds) => m_netTime = seconds;
 
     public List<ZNetPeer> GetPeers() => m_peers;
@@ -682,7 +672,6 @@ public class ZDO
     internal void Invalidate() => m_valid = false;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid)
     {
@@ -890,11 +879,6 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
@@ -958,7 +942,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => name == null ? null : GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab != null ? prefab : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 

@@ -217,7 +217,6 @@ public partial class ZNet
         ZLog.Log("Connected to 127.0.0.1:" + port);
     }
 
-    public bool IsHosting() => m_listener != null;
 
     private void StopNetwork()
     {

@@ -62,20 +62,6 @@ public class Piece : MonoBehaviour
         return s_allPieces;
     }
 
-    public static void GetAllPiecesInRadius(Vector3 point, float radius, List<Piece> pieces)
-    {
-        foreach (var piece in GetAllPieces())
-            if (Vector3.Distance(piece.transform.position, point) < radius) pieces.Add(piece);
-    }
-
-    public void SetCreator(long playerID)
-    {
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_creator, playerID);
-    }
-
-    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-
     // What it was built of, the recoverable parts, drops beside it as item stacks.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropResources()

@@ -57,9 +57,7 @@ public class ZoneSystem : MonoBehaviour
     // World keys (boss kills and such), kept lower case.
     public bool GetGlobalKey(string name) => m_globalKeys.Contains((name ?? "").ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add((name ?? "").ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove((name ?? "").ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
-    public void ResetGlobalKeys() => m_globalKeys.Clear();
 }
 
 public class SpawnSystem : MonoBehaviour
@@ -124,16 +122,8 @@ public class EnvMan : MonoBehaviour
 
     public int GetDay(double time) => (int)Math.Floor(time / m_dayLengthSec);
     public int GetDay() => GetDay(Now());
-    public int GetCurrentDay() => GetDay(Now());
     public double GetMorningStartSec(int day) => day * (double)m_dayLengthSec + m_dawnFraction * m_dayLengthSec;
     public float GetDayFraction() => (float)(Now() / m_dayLengthSec - GetDay(Now()));
-    public bool IsDay()
-    {
-        float fraction = GetDayFraction();
-        return fraction >= m_dawnFraction && fraction < 1.0 - m_dawnFraction;
-    }
-
-    public bool IsNight() => !IsDay();
 
     // Sleeping: the clock jumps to the next dawn (today's, when it hasn't come yet). Gives the new time.
     public double SkipToMorning()
@@ -161,11 +151,7 @@ public class Localization
     public static void Reset() => s_instance = null;
 
     public void AddWord(string key, string value) => m_translations[(key ?? "").TrimStart('$')] = value ?? "";
-    public bool RemoveWord(string key) => m_translations.Remove((key ?? "").TrimStart('$'));
     public string SelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue((word ?? "").TrimStart('$'), out translated);
-    public string Translate(string word) => TryTranslate(word, out var t) ? t : "[" + word + "]";
 
     public string Localize(string text)
     {

@@ -149,7 +149,7 @@ internal static class Discovery
         tiers[prefab] = tiers.TryGetValue(prefab, out int had) ? Math.Min(had, tier) : tier;
     }
 
-    private static float Median(IEnumerable<float> values, float fallback)
+    internal static float Median(IEnumerable<float> values, float fallback)
     {
         List<float> sorted = values.OrderBy(x => x).ToList();
         // An even count takes the upper middle, e.g. [1,2,3,4] gives 3.

@@ -121,9 +121,7 @@ internal static class Gathering
             if (other.Kind == Kind.Gather && other.Tier == e.Tier && ContractData.Entries.Contains(other)
                 && Easiest(other, all, out float otherTake, out _))
                 worths.Add(other.Value / otherTake);
-        worths.Sort();
-        // An even count takes the upper middle, as Discovery's median does.
-        float worth = worths.Count > 0 ? worths[worths.Count / 2] : e.Value / take;
+        float worth = Discovery.Median(worths, e.Value / take);
         each = worth * take;
         qty = Mathf.Clamp(Mathf.RoundToInt(e.Count * e.Value / Mathf.Max(0.01f, each)), 1, cost);
     }

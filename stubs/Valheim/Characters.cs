@@ -338,6 +338,7 @@ public class Player : Humanoid
         SetupPlacementGhost(piece);
         m_placementPoint = position;
         m_placementRotation = Quaternion.Euler(0f, yaw, 0f);
+        UpdatePlacementGhost(false);
         m_lastPlaced = null;
         return TryPlacePiece(piece) ? m_lastPlaced : null;
     }

@@ -37,11 +37,16 @@ namespace QuestHeim.Tests
             Do("set 1 - Building/Cost Wood:1, NoSuchThing:2");
             Assert.Contains("no item called \"NoSuchThing\"", Log());
             Do("spawn Wood 40");
-            Assert.Contains("Too close to another quest board", Do("build quaririx_questheim_board 10 10"));
+            Assert.Contains("Too close to another quest board (13 m, at least 50 m)", Do("build quaririx_questheim_board 10 10"));
+            foreach (var goods in new[] { "Resin 4", "LeatherScraps 2", "SwordCheat 1" }) Do("spawn " + goods);
+            Do("goto 200 200");
+            Do("build piece_workbench 200 206");
+            Assert.Contains("Built", Do("build quaririx_questheim_board 200 202"));
+            Assert.Equal(90 - 10 - 20, Bag().Where(i => i.m_dropPrefab.name == "Wood").Sum(i => i.m_stack));
             Do("goto 0 3");
             Do("remove");
             Game.Wait(1);
-            Assert.Empty(UnityEngine.Object.FindObjectsByType<NoticeBoard>(FindObjectsSortMode.None));
+            Assert.Single(UnityEngine.Object.FindObjectsByType<NoticeBoard>(FindObjectsSortMode.None));
             Assert.DoesNotContain(Bag(), i => i.m_dropPrefab.name == "SwordCheat");
         }
 

@@ -29,7 +29,7 @@ namespace QuestHeim
 
         /// <summary>
         /// A parchment mottled by noise from the seed, with the ink laid over it where coverage
-        /// says. Coverage counts y down from the top of the sheet; the texture's rows count up.
+        /// says. Coverage takes the texture's own rows, counting y up from the bottom of the sheet.
         /// </summary>
         public static Texture2D Compose(string name, int w, int h, float seed, Color ink, Func<int, int, float, float, float> coverage)
         {
@@ -43,7 +43,7 @@ namespace QuestHeim
                     var ground = Color.Lerp(paper * 0.82f, paper * 1.06f, mottle);
                     ground.a = 1f;
                     float cover = Mathf.Clamp01(coverage(x, y, (x + 0.5f) / w, (y + 0.5f) / h));
-                    pixels[(h - 1 - y) * w + x] = Color.Lerp(ground, ink, cover);
+                    pixels[y * w + x] = Color.Lerp(ground, ink, cover);
                 }
             var texture = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = name };
             texture.SetPixels(pixels);
@@ -90,12 +90,13 @@ namespace QuestHeim
             return Sheets[kind] = Compose("questheim_paper_" + kind, SheetW, SheetH, 7.3f + (int)kind * 23.9f, Ink(kind), Exclamation);
         }
 
-        // A bar from a fifth to near two thirds down the sheet, and a dot under it.
+        // Rows count up: a bar from a fifth below the top down to near two fifths up the sheet,
+        // narrowing as it goes down, and a dot under it.
         private static float Exclamation(int x, int y, float u, float v)
         {
             float dx = Mathf.Abs(u - 0.5f) * SheetW;
-            float bar = v >= 0.2f && v <= 0.62f ? 7f - dx * (0.7f + (v - 0.2f)) : -1f;
-            float dot = 9f - Vector2.Distance(new Vector2(u * SheetW, v * SheetH), new Vector2(0.5f * SheetW, 0.76f * SheetH));
+            float bar = v >= 0.38f && v <= 0.8f ? 7f - dx * (0.7f + (0.8f - v)) : -1f;
+            float dot = 9f - Vector2.Distance(new Vector2(u * SheetW, v * SheetH), new Vector2(0.5f * SheetW, 0.24f * SheetH));
             return Mathf.Clamp01(Mathf.Max(bar, dot));
         }
 

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace QuestHeim
 {
-  // Posted-notice version of the target's picture: black ink on the paper, a hand-drawn tally of the count above
-  // the picture, and the needed word under it.
+  // Posted-notice version of the target's picture: black ink on the paper, the needed word above the picture, and
+  // a hand-drawn tally of the count under it.
   internal static class Sketch
   {
     // Cached until Forget: the notice materials, the list icons, and readable copies of the game's icon textures.
@@ -121,12 +121,14 @@ namespace QuestHeim
       { 'U', new[]{ new[]{0.1f,0f,0.1f,1f,0.9f,0.68f,0.9f,0f} } },
       { 'L', new[]{ new[]{0.25f,0f,0.25f,1f,0.85f,0.68f} } },
       { 'Y', new[]{ new[]{0.5f,0f,0.5f,1f} } },
+      { 'B', new[]{ new[]{0.2f,0f,0.2f,1f}, new[]{0.2f,1f,0.8f,0.75f,0.2f,0.5f,0.8f,0.25f,0.2f,0f} } },
     };
 
     // plain capitals and digits for the written word, as polylines in the same unit box
     private static readonly Dictionary<Char, Single[][]> Glyphs = new Dictionary<Char, Single[][]>
     {
       { 'A', new[]{ new[]{0f,0f,0.5f,1f,1f,0f}, new[]{0.24f,0.42f,0.76f,0.42f} } },
+      { 'B', new[]{ new[]{0f,0f,0f,1f,0.75f,1f,0.95f,0.87f,0.95f,0.63f,0.75f,0.5f,0f,0.5f}, new[]{0.75f,0.5f,1f,0.37f,1f,0.13f,0.8f,0f,0f,0f} } },
       { 'C', new[]{ new[]{1f,0.85f,0.8f,1f,0.2f,1f,0f,0.8f,0f,0.2f,0.2f,0f,0.8f,0f,1f,0.15f} } },
       { 'D', new[]{ new[]{0f,0f,0f,1f,0.55f,1f,1f,0.72f,1f,0.28f,0.55f,0f,0f,0f} } },
       { 'E', new[]{ new[]{1f,1f,0f,1f,0f,0f,1f,0f}, new[]{0f,0.5f,0.7f,0.5f} } },
@@ -195,7 +197,7 @@ namespace QuestHeim
 
       // the picture, centred in a square box
       var side = forIcon ? (hasWord ? 0.74f : 0.86f) : (hasWord ? 0.6f : 0.66f); // box size, of the board's width
-      // With a word, the picture is smaller and sits higher to leave room below. For a 0.6 notice,
+      // With a word, the picture is smaller and sits lower to leave room above. For a 0.6 notice,
       // the box is round(240 * 0.6) = 144 and its centre is at y = round(304 * 0.48) = 146.
       var boxH = forIcon ? (hasWord ? 0.40f : 0.48f) : (hasWord ? 0.48f : 0.56f);
       var box = Mathf.RoundToInt( SW * side );
@@ -359,7 +361,7 @@ namespace QuestHeim
     }
 
     // The count as tallies: bundles of five - four verticals crossed by the fifth. The bundles are laid out in up
-    // to four rows, scaled together to fit the notice above the picture.
+    // to four rows, scaled together to fit the notice under the picture.
     private static void Tally( Single[] mask, Int32 count, Single seed )
     {
       const Single left = 28.8f, right = 211.2f, top = 21.28f, bottom = 76f;

@@ -136,5 +136,22 @@ namespace QuestHeim.Tests
             Assert.Equal("questheim_no_such_text", Translations.T("questheim_no_such_text", 1));
             Assert.Equal("Quest board", Localization.instance.Localize("$questheim_board"));
         }
+
+        [Fact]
+        public void Sketch_TheHeadingsInkLiesInTheTopRows_AndThePictureStandsAsItsIcon()
+        {
+            UnityEngine.Texture2D Sketched(Kind kind, string target, Heading heading) =>
+                (UnityEngine.Texture2D)Sketch.For(new Contract { Kind = kind, Target = target, Count = 3 }, ZNetScene.instance, heading).mainTexture;
+            // The inked pixels from a row up, each as its sign on the diagonals through (cx, cy): "/" sums above 0, "\" below.
+            int[] Ink(UnityEngine.Texture2D t, int fromRow, float cx, float cy, Func<UnityEngine.Color, bool> inked) =>
+                t.GetPixels().Select((c, i) => (c, x: i % t.width + 0.5f - cx, y: i / t.width + 0.5f - cy))
+                    .Where(p => p.y + cy >= fromRow && inked(p.c)).Select(p => Math.Sign(p.x * p.y)).ToArray();
+            var runes = Sketched(Kind.Kill, "Boar", Heading.Runes);
+            int top = runes.height * 4 / 5;
+            Assert.True(Ink(runes, top, 0, 0, c => c.g < 0.5f).Length > Ink(Sketched(Kind.Kill, "Boar", Heading.None), top, 0, 0, c => c.g < 0.5f).Length + 300);
+            var icon = (UnityEngine.Texture2D)ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture;
+            var hammer = Sketched(Kind.Gather, "Hammer", Heading.None);
+            Assert.Equal(Math.Sign(Ink(icon, 0, 16, 16, c => c.a > 0.5f).Sum()), Math.Sign(Ink(hammer, hammer.height / 4, 120, 170, c => c.g < 0.5f).Sum()));
+        }
     }
 }

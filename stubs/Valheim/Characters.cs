@@ -376,12 +376,11 @@ public class Player : Humanoid
 
     private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
 
-    // Checks the spot, the piece's crafting station (within its range of the player) and, unless nocost, the
-    // requirements, which it takes; then the piece is placed where the ghost stands.
+    // Checks the spot (as the last UpdatePlacementGhost found it), the piece's crafting station (within its range of
+    // the player) and, unless nocost, the requirements, which it takes; then the piece is placed where the ghost stands.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
-        UpdatePlacementGhost(false);
         if (piece == null || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid)
         {
             Message(MessageHud.MessageType.Center, "$msg_invalidplacement");

@@ -140,10 +140,10 @@ namespace QuestHeim.Tests
             Post(1, "kill");
             Do("use " + Slot());
             var quest = Carried().Single();
-            Assert.Contains(": 1/" + quest.Count, Do("kill " + quest.Target));
-            Assert.Contains(": 2/" + quest.Count, Do("kill " + quest.Target + " by tame"));
-            string last = "";
-            for (int i = 2; i < quest.Count; i++) last = Do("kill " + quest.Target);
+            // The tame's kill comes first: a kill notice here asks for at least two, so it counts as 1/N.
+            string last = Do("kill " + quest.Target + " by tame");
+            Assert.Contains(": 1/" + quest.Count, last);
+            for (int i = 1; i < quest.Count; i++) last = Do("kill " + quest.Target);
             Assert.Contains("Quest done", last);
         }
 
@@ -178,12 +178,21 @@ namespace QuestHeim.Tests
             Assert.Contains("Not enough yet", Do("close"));
             Do("spawn " + quest.Target + " " + quest.Count);
             Do("open");
-            Do("put " + BagIndex(i => i.m_dropPrefab.name == quest.Target));
+            // Exactly the count asked for, from as many stacks as it takes: the bag may hold more of it.
+            for (int left = quest.Count, at, n; left > 0; left -= n)
+            {
+                at = BagIndex(i => i.m_dropPrefab.name == quest.Target);
+                n = Math.Min(left, Bag()[at].m_stack);
+                Do("put " + at + " " + n);
+            }
             var paid = Do("close");
             Assert.Contains("Quest done: " + quest.Line(), paid);
-            var chest = Board.GetComponentInChildren<Container>(true).GetInventory().GetAllItems();
-            Assert.DoesNotContain(chest, i => NoticeItem.Is(i) || i.m_dropPrefab.name == quest.Target);
-            Assert.Contains(chest, i => i.m_dropPrefab.name == "Coins");
+            var chest = Board.GetComponentInChildren<Container>(true).GetInventory();
+            Assert.DoesNotContain(chest.GetAllItems(), NoticeItem.Is);
+            // What is left of the goods is what the reward itself gives of them.
+            Assert.Equal(quest.RewardItems().Where(r => r.Key == quest.Target).Sum(r => r.Value),
+                chest.GetAllItems().Where(i => i.m_dropPrefab.name == quest.Target).Sum(i => i.m_stack));
+            Assert.Contains(chest.GetAllItems(), i => i.m_dropPrefab.name == "Coins");
             // The same notice again: the board remembers what it paid.
             NoticeItem.Give(Player.m_localPlayer, quest, false);
             Do("open");

@@ -59,12 +59,12 @@ namespace QuestHeim
             Config.SaveOnConfigSet = false;
 
             BoardCost = Synced.Bind("1 - Building", "Cost",
-                "Wood:20:false, Resin:4:false, LeatherScraps:2:false, SwordCheat:1:false",
+                "Wood:20:false, Resin:4:false, LeatherScraps:2:false",
                 "Item prefab names and amounts, separated by commas, like FineWood:12, BronzeNails:30.");
 
             // move the previous default over to the current one
             if (BoardCost.Value == "Wood:20, Resin:4, LeatherScraps:2")
-                BoardCost.Value = "Wood:20:false, Resin:4:false, LeatherScraps:2:false, SwordCheat:1:false";
+                BoardCost.Value = "Wood:20:false, Resin:4:false, LeatherScraps:2:false";
 
             BoardStation = Synced.Bind("1 - Building", "Station", "piece_workbench",
                 "The crafting station's prefab name (piece_workbench, forge, piece_stonecutter, piece_artisanstation, blackforge, piece_magetable), or none.");

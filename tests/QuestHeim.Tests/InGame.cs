@@ -39,7 +39,7 @@ namespace QuestHeim.Tests
         /// <summary>A board with its workbench beside the player, paid for from the bag.</summary>
         protected void BuildBoard()
         {
-            foreach (var goods in new[] { "Wood 40", "Resin 4", "LeatherScraps 2", "SwordCheat 1" }) Do("spawn " + goods);
+            foreach (var goods in new[] { "Wood 40", "Resin 4", "LeatherScraps 2" }) Do("spawn " + goods);
             Assert.Contains("Built", Do("build piece_workbench 0 6"));
             Assert.Contains("Built", Do("build quaririx_questheim_board 0 2"));
             Game.Wait(3);

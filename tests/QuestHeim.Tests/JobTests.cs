@@ -20,7 +20,7 @@ namespace QuestHeim.Tests
             Assert.Contains("[hunt_boars]", File.ReadAllText(Path.Combine(Dir, "BepInEx", "plugins", "QuestHeim", "quests.cfg")));
             var table = ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             var piece = table.m_pieces.Single(p => p.name == "quaririx_questheim_board").GetComponent<Piece>();
-            Assert.Equal("Wood:20, Resin:4, LeatherScraps:2, SwordCheat:1",
+            Assert.Equal("Wood:20, Resin:4, LeatherScraps:2",
                 string.Join(", ", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
             Assert.Equal("piece_workbench", piece.m_craftingStation.name);
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("quaririx_questheim_notice"));
@@ -33,12 +33,12 @@ namespace QuestHeim.Tests
             Assert.Contains("crafting station", Do("build quaririx_questheim_board 0 2"));
             BuildBoard();
             Assert.Equal(80 - 10 - 20, Bag().Where(i => i.m_dropPrefab.name == "Wood").Sum(i => i.m_stack));
-            Assert.DoesNotContain(Bag(), i => i.m_dropPrefab.name == "SwordCheat");
+            Assert.DoesNotContain(Bag(), i => i.m_dropPrefab.name == "Resin");
             Do("set 1 - Building/Cost Wood:1, NoSuchThing:2");
             Assert.Contains("no item called \"NoSuchThing\"", Log());
             Do("spawn Wood 40");
             Assert.Contains("Too close to another quest board (13 m, at least 50 m)", Do("build quaririx_questheim_board 10 10"));
-            foreach (var goods in new[] { "Resin 4", "LeatherScraps 2", "SwordCheat 1" }) Do("spawn " + goods);
+            foreach (var goods in new[] { "Resin 4", "LeatherScraps 2" }) Do("spawn " + goods);
             Do("goto 200 200");
             Do("build piece_workbench 200 206");
             Assert.Contains("Built", Do("build quaririx_questheim_board 200 202"));
@@ -47,7 +47,7 @@ namespace QuestHeim.Tests
             Do("remove");
             Game.Wait(1);
             Assert.Single(UnityEngine.Object.FindObjectsByType<NoticeBoard>(FindObjectsSortMode.None));
-            Assert.DoesNotContain(Bag(), i => i.m_dropPrefab.name == "SwordCheat");
+            Assert.DoesNotContain(Bag(), i => i.m_dropPrefab.name == "Resin");
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace QuestHeim.Tests
             guest.WaitFor("Max Active Quests = 5");
 
             foreach (var game in new[] { guest, admin })
-                foreach (var line in new[] { "spawn Wood 40", "spawn Resin 4", "spawn LeatherScraps 2", "spawn SwordCheat 1", "build piece_workbench 0 6", "build quaririx_questheim_board 0 2" })
+                foreach (var line in new[] { "spawn Wood 40", "spawn Resin 4", "spawn LeatherScraps 2", "build piece_workbench 0 6", "build quaririx_questheim_board 0 2" })
                     game.Type(line);
             guest.WaitFor("Only the server or an admin can build a quest board");
             admin.WaitFor("Built quaririx_questheim_board");

@@ -149,6 +149,10 @@ namespace QuestHeim.Tests
             var runes = Sketched(Kind.Kill, "Boar", Heading.Runes);
             int top = runes.height * 4 / 5;
             Assert.True(Ink(runes, top, 0, 0, c => c.g < 0.5f).Length > Ink(Sketched(Kind.Kill, "Boar", Heading.None), top, 0, 0, c => c.g < 0.5f).Length + 300);
+            // BOUNTY's B is the only letter left of x = 66, in runes and in plain letters alike; Ink about (66, 0) signs those pixels below 0.
+            int FirstLetter(Heading heading) => Ink(Sketched(Kind.Kill, "Boar", heading), top, 66, 0, c => c.g < 0.5f).Count(sign => sign < 0);
+            Assert.True(FirstLetter(Heading.Runes) > FirstLetter(Heading.None) + 40);
+            Assert.True(FirstLetter(Heading.Bounty) > FirstLetter(Heading.None) + 40);
             var icon = (UnityEngine.Texture2D)ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture;
             var hammer = Sketched(Kind.Gather, "Hammer", Heading.None);
             Assert.Equal(Math.Sign(Ink(icon, 0, 16, 16, c => c.a > 0.5f).Sum()), Math.Sign(Ink(hammer, hammer.height / 4, 120, 170, c => c.g < 0.5f).Sum()));

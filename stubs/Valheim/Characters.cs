@@ -87,7 +87,6 @@ public class Character : MonoBehaviour, Hoverable
         MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy
     }
 
-
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
@@ -509,7 +508,6 @@ public class BaseAI : MonoBehaviour
     {
         m_character = GetComponent<Character>();
     }
-
 }
 
 public class MonsterAI : BaseAI

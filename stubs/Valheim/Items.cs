@@ -499,5 +499,4 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => name == null ? null : GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var item) && item != null ? item : null;
-
 }

@@ -38,7 +38,6 @@ public static class Utils
         int cut = name.IndexOf('(');
         return (cut >= 0 ? name.Substring(0, cut) : name).Trim();
     }
-
 }
 
 public static class ZLog
@@ -392,7 +391,6 @@ public class ZNetPeer
         m_rpc = new ZRpc(socket);
         m_server = server;
     }
-
 }
 
 // Calls routed by peer id: to one peer, to everybody (0), or to a networked object (a ZDO) on its owner.
@@ -634,7 +632,6 @@ public static class ZDOVars
 {
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();

@@ -217,7 +217,6 @@ public partial class ZNet
         ZLog.Log("Connected to 127.0.0.1:" + port);
     }
 
-
     private void StopNetwork()
     {
         m_listener?.Stop();

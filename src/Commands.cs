@@ -348,7 +348,7 @@ namespace QuestHeim
             List<object> rows = new List<object>();
             // The ZDO keeps the prefab as this stable hash, so the name must match the prefab
             // exactly.
-            int prefab = "quaririx_questheim_board".GetStableHashCode();
+            int prefab = Board.PrefabName.GetStableHashCode();
             // Only boards whose ZNetView is loaded are found, so what is loaded limits the search
             // as well as the radius.
             foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))

@@ -155,7 +155,7 @@ internal static class Contracts
             parts.Add(pick.Prefab + ":" + n.ToString(CultureInfo.InvariantCulture));
         }
 
-        string bonus = Bonus(rnd, tier, worth * .5f);
+        string bonus = Bonus(rnd, tier, worth * BonusShare);
         if (bonus != null) parts.Add(bonus);
 
         if (rnd.NextDouble() * 100 < Plugin.IdolChance.Value)

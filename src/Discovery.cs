@@ -208,7 +208,7 @@ internal static class Discovery
 
         // what the curated creatures of each tier are worth per point of health
         Dictionary<int, float> perHealth = new Dictionary<int, float>();
-        for (int t = 0; t < 8; t++)
+        for (int t = 0; t < Contracts.Tiers; t++)
             perHealth[t] = Median(curated.Where(e => e.Kind == Kind.Kill && e.Tier == t)
                 .Select(e => (entry: e, character: scene.GetPrefab(e.Prefab)?.GetComponent<Character>()))
                 .Where(x => x.character != null && x.character.m_health > 0f)
@@ -225,7 +225,7 @@ internal static class Discovery
             if (!Huntable(character)) continue;
             // perHealth only holds tiers 0 to 7, hence the cap. E.g. 200 health at 0.08 gives 16,
             // and the value never goes below 1.
-            float value = Mathf.Max(1f, character.m_health * perHealth[Math.Min(creature.Value, 7)]);
+            float value = Mathf.Max(1f, character.m_health * perHealth[Math.Min(creature.Value, Contracts.Tiers - 1)]);
             // Deduplicating by display name keeps variants that share a name down to one entry.
             // The curated names are already in the set, so variants of curated creatures are never
             // added. Trophies and drops below are still read either way.
@@ -372,7 +372,7 @@ internal static class Discovery
     private static bool Gatherable(ItemDrop item)
     {
         // The notice item itself is never asked for.
-        if (item == null || item.name == "quaririx_questheim_notice") return false;
+        if (item == null || item.name == NoticeItem.PrefabName) return false;
         ItemDrop.ItemData.SharedData shared = item.m_itemData.m_shared;
         // Items with a trade value are left to the valuables list.
         if (shared.m_value > 0 || shared.m_maxStackSize <= 1) return false;

@@ -148,7 +148,7 @@ namespace QuestHeim
 
         private void Show(bool force)
         {
-            if (_pouch != null) _pouch.SetActive(!string.IsNullOrEmpty(_view.GetZDO().GetString("QuestHeim.pouch", "")));
+            if (_pouch != null) _pouch.SetActive(!string.IsNullOrEmpty(_view.GetZDO().GetString(HandIn.KeyPouch, "")));
             string raw = _view.GetZDO().GetString(KeyNotices, "");
             int day = _view.GetZDO().GetInt(KeyDay, -1);
             var player = Player.m_localPlayer;
@@ -201,12 +201,12 @@ namespace QuestHeim
 
         private void ClearPouch()
         {
-            string pouch = _view.GetZDO().GetString("QuestHeim.pouch", "");
+            string pouch = _view.GetZDO().GetString(HandIn.KeyPouch, "");
             if (string.IsNullOrEmpty(pouch) || _box == null) return;
             var names = pouch.Split(',');
             // The pouch mark is cleared once the container holds none of the listed prefabs.
             bool allTaken = _box.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && names.Contains(i.m_dropPrefab.name));
-            if (!allTaken) _view.GetZDO().Set("QuestHeim.pouch", "");
+            if (!allTaken) _view.GetZDO().Set(HandIn.KeyPouch, "");
         }
 
         private void Post()
@@ -265,7 +265,7 @@ namespace QuestHeim
         private static bool HasCurrentQuestConfig()
         {
             // Clients receive the server's current file during connection.
-            return ZNet.instance.IsServer() || Plugin.Synced.TextFromServer("custom-quests");
+            return ZNet.instance.IsServer() || Plugin.Synced.TextFromServer(CustomQuests.SyncKey);
         }
 
         private void RefreshCustomOffers()

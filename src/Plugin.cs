@@ -59,27 +59,25 @@ namespace QuestHeim
             Config.SaveOnConfigSet = false;
 
             BoardCost = Synced.Bind("1 - Building", "Cost",
-                "Wood:20:false, Resin:4:false, LeatherScraps:2:false",
-                "Item prefab names and amounts, separated by commas, like FineWood:12, BronzeNails:30.");
+                "Wood:20:false, Resin:4:false, LeatherScraps:2:false", Costs.Help);
 
             // move the previous default over to the current one
             if (BoardCost.Value == "Wood:20, Resin:4, LeatherScraps:2")
                 BoardCost.Value = "Wood:20:false, Resin:4:false, LeatherScraps:2:false";
 
-            BoardStation = Synced.Bind("1 - Building", "Station", "piece_workbench",
-                "The crafting station's prefab name (piece_workbench, forge, piece_stonecutter, piece_artisanstation, blackforge, piece_magetable), or none.");
+            BoardStation = Synced.Bind("1 - Building", "Station", "piece_workbench", Costs.StationHelp);
 
             // Limited to 1 to 10 because the board has ten places.
             MaxNotices = Synced.Bind("2 - Notices", "Most notices on a board", 6,
-                "The most notices a board shows at once (it has places for " + 10 + ").",
-                new AcceptableValueRange<int>(1, 10));
+                "The most notices a board shows at once (it has places for " + Board.Slots + ").",
+                new AcceptableValueRange<int>(1, Board.Slots));
 
             FirstDawnLeast = Synced.Bind("2 - Notices", "First dawn: fewest notices", 4,
                 "A new board starts bare and gets its first notices at the next dawn: at least this many.",
-                new AcceptableValueRange<int>(1, 10));
+                new AcceptableValueRange<int>(1, Board.Slots));
             FirstDawnMost = Synced.Bind("2 - Notices", "First dawn: most notices", 6,
                 "...and at most this many (never more than the board's most).",
-                new AcceptableValueRange<int>(1, 10));
+                new AcceptableValueRange<int>(1, Board.Slots));
             // With the defaults, 75, 55, 40, 20 give one extra notice 25% of dawns (1 - 0.75), two
             // 33.75% (0.75 × 0.45), three 24.75% (0.4125 × 0.6), four 13.2% (0.165 × 0.8) and five
             // 3.3% (0.165 × 0.2).
@@ -158,9 +156,9 @@ namespace QuestHeim
             NoticeHeading.SettingChanged += (s, e) => NoticeBoard.RedrawAll();
 
             CustomQuests.Start();
-            // Registers the custom quest text under the "custom-quests" key. CustomQuests.OwnText
+            // Registers the custom quest text under CustomQuests.SyncKey. CustomQuests.OwnText
             // supplies this side's text and CustomQuests.Use takes the text that is received.
-            Synced.AddText("custom-quests", CustomQuests.OwnText, CustomQuests.Use);
+            Synced.AddText(CustomQuests.SyncKey, CustomQuests.OwnText, CustomQuests.Use);
 
             Board.Load();
             // Patches are applied after Board.Load and before the prefabs are registered with the
@@ -172,7 +170,7 @@ namespace QuestHeim
             // ZNetScene.instance can be null at this point. The notice item's stored prefab name
             // is repointed to NoticeItem.Prefab only when a scene already exists.
             if (ZNetScene.instance != null)
-                ItemReload.Repoint(name => name == "quaririx_questheim_notice" ? NoticeItem.Prefab : null);
+                ItemReload.Repoint(name => name == NoticeItem.PrefabName ? NoticeItem.Prefab : null);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace QuestHeim
@@ -129,8 +130,7 @@ namespace QuestHeim
         /// </summary>
         public string RewardText()
         {
-            return string.Join(", ", System.Linq.Enumerable.Select(RewardItems(),
-                r => r.Value + " " + Contracts.DisplayName(r.Key)));
+            return string.Join(", ", RewardItems().Select(r => r.Value + " " + Contracts.DisplayName(r.Key)));
         }
     }
 }

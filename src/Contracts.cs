@@ -274,7 +274,7 @@ internal static class Contracts
         b.Append("<color=#").Append(ColorUtility.ToHtmlStringRGB(
             Color.Lerp(Paper.Ink(c.Kind), Color.white, .35f))).Append(">").Append(c.KindName()).Append("</color>\n");
         b.Append(c.Line()).Append('\n');
-        b.Append(QuestHeim.Shared.Translations.T("questheim_reward", c.RewardText()));
+        b.Append(Shared.Translations.T("questheim_reward", c.RewardText()));
         return b.ToString();
     }
 }

@@ -19,8 +19,8 @@ namespace QuestHeim
     {
         private const string Rpc = "QuestHeim_Kill";
         private const string KeyProgress = "QuestHeim.progress";
-        private static readonly int SummonerKey = StringExtensionMethods.GetStableHashCode("QuestHeim.summoner");
-        private static readonly int LeaderKey = StringExtensionMethods.GetStableHashCode("QuestHeim.leader");
+        private static readonly int SummonerKey = "QuestHeim.summoner".GetStableHashCode();
+        private static readonly int LeaderKey = "QuestHeim.leader".GetStableHashCode();
         private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
         private static readonly FieldInfo FunctionsField = AccessTools.Field(typeof(ZRoutedRpc), "m_functions");
         private static ZRoutedRpc _registeredWith;

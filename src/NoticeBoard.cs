@@ -287,12 +287,12 @@ namespace QuestHeim
         }
 
         // Put cards up through the same slot routine as the timer.
-        public int PostNow(int count, System.Collections.Generic.IList<Kind> kinds, bool clear)
+        public int PostNow(int count, IList<Kind> kinds, bool clear)
         {
             if (_view == null || !_view.IsValid() || !_view.IsOwner()) return 0;
             var slots = clear ? new string[Slots] : Read();
             // Cards already on the board are left as they are.
-            var occupied = new System.Collections.Generic.HashSet<int>(Enumerable.Range(0, Slots).Where(i => !string.IsNullOrEmpty(slots[i])));
+            var occupied = new HashSet<int>(Enumerable.Range(0, Slots).Where(i => !string.IsNullOrEmpty(slots[i])));
             var rnd = new System.Random();
             int posted = Fill(slots, count, rnd);
             // The asked-for kinds go to the newly posted cards in slot order.

@@ -86,7 +86,7 @@ namespace QuestHeim
             var prefab = scene.GetPrefab("LeatherScraps");
             if (prefab == null)
             {
-                QuestHeim.Plugin.Log.LogWarning("The game has no leather scraps to copy: no notices this session");
+                Plugin.Log.LogWarning("The game has no leather scraps to copy: no notices this session");
                 return null;
             }
             _holder = new GameObject("QuestHeim_items");
@@ -107,7 +107,7 @@ namespace QuestHeim
             shared.m_weight = 0.1f;
             shared.m_teleportable = true;
             try { Dress(go, scene); }
-            catch (Exception e) { QuestHeim.Plugin.Log.LogWarning("Notice look: " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Notice look: " + e.Message); }
             // The array is only kept when all eight icons were built. Otherwise the icon patch
             // sees fewer than Kinds * 2 entries and leaves the game's icon alone.
             var icons = new Sprite[Kinds * 2];                                     // kinds, then the same kinds done
@@ -127,7 +127,7 @@ namespace QuestHeim
             foreach (var r in go.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
             var sheet = Paper.For(Kind.Kill, scene);
             if (sheet == null) return;                                             // invisible scraps, still a prop
-            var quad = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var quad = GameObject.CreatePrimitive(PrimitiveType.Cube);
             // The sheet adds no collider of its own.
             UnityEngine.Object.DestroyImmediate(quad.GetComponent<Collider>());
             quad.name = "questheim_sheet";
@@ -182,7 +182,7 @@ namespace QuestHeim
                     // Contract text and status go above the game's own tooltip text.
                     __result = Contracts.Describe(c) + "\n" + Status(item, c) + "\n\n" + __result;
                 }
-                catch (Exception e) { QuestHeim.Plugin.Log.LogWarning("Notice tooltip: " + e.Message); }
+                catch (Exception e) { Plugin.Log.LogWarning("Notice tooltip: " + e.Message); }
             }
         }
 
@@ -199,8 +199,8 @@ namespace QuestHeim
                 var done = IsDone(__instance);
                 // An illustrated sketch wins when enabled. Without one, the kind icon is used,
                 // then the game's own result.
-                var sketch = QuestHeim.Plugin.Illustrated.Value
-                    ? Sketch.IconFor(c, ZNetScene.instance, QuestHeim.Plugin.NoticeHeading.Value, done) : null;
+                var sketch = Plugin.Illustrated.Value
+                    ? Sketch.IconFor(c, ZNetScene.instance, Plugin.NoticeHeading.Value, done) : null;
                 // Icons hold the four kinds first and then the same kinds done, so a done notice
                 // of kind 2 uses index 2 + 4 = 6.
                 __result = sketch ?? icons[(int)c.Kind + (done ? Kinds : 0)] ?? __result;
@@ -232,7 +232,7 @@ namespace QuestHeim
         private static void Guarded(Action register)
         {
             try { register(); }
-            catch (Exception e) { QuestHeim.Plugin.Log.LogError("Registering the notice failed: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("Registering the notice failed: " + e); }
         }
     }
 }

@@ -10,7 +10,7 @@ namespace QuestHeim
   {
     // Cached until Forget: the notice materials, the list icons, and readable copies of the game's icon textures.
     private static readonly Dictionary<String, Material> Made = new Dictionary<String, Material>();
-    private static readonly Dictionary<UnityEngine.Texture, Texture2D> Readable = new Dictionary<UnityEngine.Texture, Texture2D>();
+    private static readonly Dictionary<Texture, Texture2D> Readable = new Dictionary<Texture, Texture2D>();
     private static readonly Dictionary<String, Sprite> Icons = new Dictionary<String, Sprite>();
 
     public static Material For( Contract c, ZNetScene scene, Heading heading )
@@ -170,7 +170,7 @@ namespace QuestHeim
       {
         // A creature is pictured by its first drop whose item is a trophy. Having no
         // CharacterDrop, or no trophy drop, gives null.
-        foreach ( var drop in prefab.GetComponent<CharacterDrop>()?.m_drops ?? new System.Collections.Generic.List<CharacterDrop.Drop>() )
+        foreach ( var drop in prefab.GetComponent<CharacterDrop>()?.m_drops ?? new List<CharacterDrop.Drop>() )
         {
           var item = drop?.m_prefab != null ? drop.m_prefab.GetComponent<ItemDrop>() : null;
           if ( item != null && item.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy ) return IconOf( item );
@@ -527,7 +527,7 @@ namespace QuestHeim
       // the full sprite rect rather than the packed rect.
       w = Mathf.Max( rw, Mathf.RoundToInt( sprite.rect.width ) );
       h = Mathf.Max( rh, Mathf.RoundToInt( sprite.rect.height ) );
-      UnityEngine.Texture source = sprite.texture;
+      Texture source = sprite.texture;
       if ( source == null || rw <= 0 || rh <= 0 ) return null;
       // The game's textures can't be read directly, so the whole source is copied once through a
       // temporary render texture and kept in Readable, keyed by texture; sprites sharing one atlas

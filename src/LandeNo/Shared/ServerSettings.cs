@@ -140,11 +140,11 @@ namespace LandeNo.Shared
             var desc = entry.Description;
             if (desc == null || desc == ConfigDescription.Empty) return;
             // An entry that already has the attributes tag isn't given a second one.
-            if (((object[])desc.Tags ?? new object[0]).Any(IsManagerAttributes)) return;
+            if ((desc.Tags ?? new object[0]).Any(IsManagerAttributes)) return;
             try
             {
                 object[] tags = new object[] { new ConfigurationManagerAttributes() }
-                    .Concat((object[])desc.Tags ?? new object[0]).ToArray();
+                    .Concat(desc.Tags ?? new object[0]).ToArray();
                 // Tags is replaced through its backing field. If that fails, the entry simply
                 // isn't marked read-only.
                 AccessTools.Field(typeof(ConfigDescription), "<Tags>k__BackingField")?.SetValue(desc, tags);

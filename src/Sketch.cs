@@ -199,10 +199,10 @@ namespace QuestHeim
       var side = forIcon ? (hasWord ? 0.74f : 0.86f) : (hasWord ? 0.6f : 0.66f); // box size, of the board's width
       // With a word, the picture is smaller and sits lower to leave room above. For a 0.6 notice,
       // the box is round(240 * 0.6) = 144 and its centre is at y = round(304 * 0.48) = 146.
-      var boxH = forIcon ? (hasWord ? 0.40f : 0.48f) : (hasWord ? 0.48f : 0.56f);
+      var boxY = forIcon ? (hasWord ? 0.40f : 0.48f) : (hasWord ? 0.48f : 0.56f);
       var box = Mathf.RoundToInt( SW * side );
       var cx = SW / 2;
-      var cy = Mathf.RoundToInt( SH * boxH );
+      var cy = Mathf.RoundToInt( SH * boxY );
       DrawPicture( mask, pic, iw, ih, cx - box / 2, cy - box / 2, box, seed );
 
       if ( hasWord )
@@ -237,12 +237,12 @@ namespace QuestHeim
       var top = (box - shownH) / 2f;
 
       // a side counts as framed when enough of the source's edge strip there is solid
-      var border = Mathf.Max( 1, iw / 40 );
-      var bottom = Mathf.Max( 1, ih / 40 );
-      var leftFrame = HasContent( 0, 0, border, ih );
-      var rightFrame = HasContent( iw - border, 0, iw, ih );
-      var topFrame = HasContent( 0, 0, iw, bottom );
-      var bottomFrame = HasContent( 0, ih - bottom, iw, ih );
+      var stripW = Mathf.Max( 1, iw / 40 );
+      var stripH = Mathf.Max( 1, ih / 40 );
+      var leftFrame = HasContent( 0, 0, stripW, ih );
+      var rightFrame = HasContent( iw - stripW, 0, iw, ih );
+      var topFrame = HasContent( 0, 0, iw, stripH );
+      var bottomFrame = HasContent( 0, ih - stripH, iw, ih );
 
       for ( var y = 0; y < box; y++ )
         for ( var x = 0; x < box; x++ )
@@ -367,33 +367,33 @@ namespace QuestHeim
       const Single left = 28.8f, right = 211.2f, top = 21.28f, bottom = 76f;
       var width = right - left;
       var height = bottom - top;
-      const Single strokeH = 24f, stroke = 14f, bundle = 10f;
+      const Single bundleWidth = 24f, bundleSpace = 14f, lineSpace = 10f;
       // Bundles are count / 5 rounded up: 12 gives 3.
       var bundles = (count + 4) / 5;
 
-      var columns = 1;
+      var lines = 1;
       var scale = 0f;
       // Tries 1 to 4 stacked lines of bundles and keeps the one that draws largest. The 0.001
       // margin keeps fewer lines on a tie. For 100 (20 bundles), the scales are 0.241, 0.485,
       // 0.497 and 0.365, so 3 lines at 0.497 win. Small counts stay at scale 1.
-      for ( var c = 1; c <= 4; c++ )
+      for ( var n = 1; n <= 4; n++ )
       {
-        var rows = (bundles + c - 1) / c;
-        var usedW = rows * strokeH + (rows - 1) * stroke + 10;
-        var usedH = c * 30 + (c - 1) * bundle;
+        var perLine = (bundles + n - 1) / n;
+        var usedW = perLine * bundleWidth + (perLine - 1) * bundleSpace + 10;
+        var usedH = n * 30 + (n - 1) * lineSpace;
         var s = Mathf.Min( 1f, Mathf.Min( width / usedW, height / usedH ) );
         if ( s > scale + 0.001f )
         {
           scale = s;
-          columns = c;
+          lines = n;
         }
       }
-      var rowsNeeded = (bundles + columns - 1) / columns;
-      var gap = 30 * scale;
-      var wearGap = 8 * scale;
-      var strokeLen = strokeH * scale;
-      var between = stroke * scale;
-      var bundleGap = bundle * scale;
+      var bundlesPerLine = (bundles + lines - 1) / lines;
+      var strokeLen = 30 * scale;
+      var strokeGap = 8 * scale;
+      var bundleW = bundleWidth * scale;
+      var between = bundleSpace * scale;
+      var lineGap = lineSpace * scale;
       // The pen never thins below 0.6 of its full width.
       var penWidth = 2.6f * Mathf.Max( 0.6f, scale );
       var cx = 120f;
@@ -405,23 +405,23 @@ namespace QuestHeim
       {
         var b = i / 5; // the bundle this one belongs to
         var inBundle = i % 5;
-        var col = b / rowsNeeded;
-        var row = b % rowsNeeded;
+        var line = b / bundlesPerLine;
+        var place = b % bundlesPerLine;
         // The last line may hold fewer bundles; it is centred on its own width.
-        var inCol = Math.Min( rowsNeeded, bundles - col * rowsNeeded );
-        var colW = inCol * strokeLen + (inCol - 1) * between;
-        var colX = cx - colW / 2f + row * (strokeLen + between);
-        var colY = cy - gap / 2f + ((columns - 1) / 2f - col) * (gap + bundleGap);
+        var inLine = Math.Min( bundlesPerLine, bundles - line * bundlesPerLine );
+        var lineW = inLine * bundleW + (inLine - 1) * between;
+        var bundleX = cx - lineW / 2f + place * (bundleW + between);
+        var lineY = cy - strokeLen / 2f + ((lines - 1) / 2f - line) * (strokeLen + lineGap);
         if ( inBundle < 4 )
         {
           // one of the four - a hair off parallel
-          var x = colX + inBundle * wearGap;
-          Stroke( mask, x + Wear( rnd ), colY + Wear( rnd ), x + Wear( rnd ), colY + gap + Wear( rnd ), penWidth, seed + i );
+          var x = bundleX + inBundle * strokeGap;
+          Stroke( mask, x + Wear( rnd ), lineY + Wear( rnd ), x + Wear( rnd ), lineY + strokeLen + Wear( rnd ), penWidth, seed + i );
         }
         else
         {
           // the fifth through the four
-          Stroke( mask, colX - 5 * scale + Wear( rnd ), colY + 6 * scale + Wear( rnd ), colX + strokeLen + 5 * scale + Wear( rnd ), colY + gap - 6 * scale + Wear( rnd ), penWidth, seed + i );
+          Stroke( mask, bundleX - 5 * scale + Wear( rnd ), lineY + 6 * scale + Wear( rnd ), bundleX + bundleW + 5 * scale + Wear( rnd ), lineY + strokeLen - 6 * scale + Wear( rnd ), penWidth, seed + i );
         }
       }
 

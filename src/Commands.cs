@@ -326,14 +326,14 @@ namespace QuestHeim
                     output(new Dictionary<string, object> { { "usage", Usage } });
                     yield break;
                 }
-                Player me2 = Player.m_localPlayer;
-                if (me2 == null)
+                Player player = Player.m_localPlayer;
+                if (player == null)
                 {
                     error("Not in a world.");
                     yield break;
                 }
                 float radius = args.Length > 2 && float.TryParse(args[2], out float r) ? r : 30f;
-                output(new Dictionary<string, object> { { "boards", Boards(me2.transform.position, radius) } });
+                output(new Dictionary<string, object> { { "boards", Boards(player.transform.position, radius) } });
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace QuestHeim
             if (notices.Count == 0) return;
             Plugin.Log.LogInfo($"Box closed with {notices.Count} notice(s) in it: checking them");
             var paid = (nview.GetZDO().GetString(KeyPaid) ?? "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
-            var overflow = new List<Contract>();
+            var settled = new List<Contract>();
             var pouched = new HashSet<string>((nview.GetZDO().GetString(KeyPouch) ?? "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries));
             void Objection(string line) => player.Message(MessageHud.MessageType.Center, line, 0, null);
             foreach (var notice in notices)
@@ -85,12 +85,12 @@ namespace QuestHeim
                         Plugin.Log.LogWarning($"The box had no room for {count} {prefab.name} after all (notice {contract.Id})");
                     pouched.Add(prefab.name);
                 }
-                overflow.Add(contract);
+                settled.Add(contract);
                 QuestProgress.Complete(player, contract);
             }
-            if (overflow.Count == 0) return;
+            if (settled.Count == 0) return;
             nview.GetZDO().Set(KeyPouch, string.Join(",", pouched));
-            foreach (var contract in overflow)
+            foreach (var contract in settled)
                 player.Message(MessageHud.MessageType.TopLeft, Translations.T("questheim_paid", contract.Line(), contract.RewardText()), 0, null);
             PlaySound(box.transform.position);
         }

@@ -37,8 +37,8 @@ namespace QuestHeim
                 && target.TryGetComponent<Player>(out var leader)) return leader;
             var zdo = nview.GetZDO();
             var id = zdo.GetLong(LeaderKey);
-            var asking = id != 0 ? Player.GetPlayer(id) : null;
-            if (asking != null) return asking;
+            var followed = id != 0 ? Player.GetPlayer(id) : null;
+            if (followed != null) return followed;
             var summoner = zdo.GetLong(SummonerKey);
             if (summoner != 0) return Player.GetPlayer(summoner);
             var name = zdo.GetString(ZDOVars.s_follow);

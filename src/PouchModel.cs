@@ -98,11 +98,11 @@ namespace QuestHeim
             Material coin = Mat(new Color(0.92f, 0.72f, 0.26f), 0.75f, 0.15f);
             for (int c = 0; c < 3; c++)
             {
-                GameObject silver = Add(root, "coin", Lathe(new[] {
+                GameObject disc = Add(root, "coin", Lathe(new[] {
                     V(0f, -0.0012f), V(0.011f, -0.0012f), V(0.011f, 0.0012f), V(0f, 0.0012f),
                 }, 9), coin, new Vector3(
                     Range(rnd, -0.012f, 0.012f), -0.016f + c * 0.002f, Range(rnd, -0.010f, 0.010f)));
-                silver.transform.localRotation = Quaternion.Euler(
+                disc.transform.localRotation = Quaternion.Euler(
                     Range(rnd, -50f, 50f), Range(rnd, 0f, 360f), Range(rnd, -50f, 50f));
             }
         }

@@ -51,7 +51,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root => m_parent != null ? m_parent.root : this;
-        public int childCount => m_children.Count;
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (ReferenceEquals(t, p)) return true; return false; }
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 

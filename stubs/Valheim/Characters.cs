@@ -149,11 +149,6 @@ public class Character : MonoBehaviour, Hoverable
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
     }
 
-    public void SetTamed(bool tamed)
-    {
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
-    }
-
     // Applied by the owner: the hit is remembered as the last one, and at no health left the character dies.
     public void Damage(HitData hit)
     {
@@ -479,7 +474,6 @@ public class Player : Humanoid
     {
         var tame = SpawnCreature(prefabName, 1.5f);
         if (tame == null) return null;
-        tame.SetTamed(true);
         if (tame.GetBaseAI() is MonsterAI ai) ai.SetFollowTarget(gameObject);
         return tame;
     }

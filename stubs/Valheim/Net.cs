@@ -632,7 +632,6 @@ public static class ZDOVars
 {
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
